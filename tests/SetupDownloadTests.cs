@@ -156,7 +156,7 @@ public class SetupDownloadTests
     {
         var p = Payload(1000);
         Assert.Equal(2, Run(Origin + p.Name, cache, p.Sha, "1000").Code);
-        Assert.Equal(2, Run(Origin + p.Name, cache, "xyz", "1000", "0").Code);
+        Assert.Equal(2, Run(Origin + p.Name, cache, new string('g', 64), "1000", "0").Code);
         Assert.Equal(2, Run(Origin + p.Name, cache, p.Sha, "0", "0").Code);
         Assert.Equal((10, "ERROR|InvalidDataException|Unapproved download origin." + Environment.NewLine), Run("http://payload-origin.example/" + p.Name, cache, p.Sha, "1000", "0"));
         Assert.Equal((10, "ERROR|InvalidDataException|Unapproved download origin." + Environment.NewLine), Run("https://example.org/" + p.Name, cache, p.Sha, "1000", "0"));
@@ -179,7 +179,7 @@ public class SetupDownloadTests
     {
         var p = Payload(1000);
         Directory.CreateDirectory(cache);
-        using (new FileStream(Stem(p.Sha) + ".lock", FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+        using (new FileStream(Stem(p.Sha) + ".lock", FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
         {
             var r = Fetch(p);
             Assert.Equal(10, r.Code);
