@@ -17,7 +17,7 @@ if ! cmp -s run/cert.pem /usr/local/share/ca-certificates/payload-origin.crt; th
     update-ca-certificates
 fi
 grep -q '^127\.0\.0\.1[[:space:]]\+payload-origin\.example$' /etc/hosts || echo '127.0.0.1 payload-origin.example' >> /etc/hosts
-if [ -f run/nginx.pid ] && kill -0 "$(cat run/nginx.pid)" 2>/dev/null; then
+if [ -f run/nginx.pid ] && grep -qs nginx "/proc/$(cat run/nginx.pid)/cmdline"; then
     nginx -p "$PWD/" -c nginx.conf -e run/error.log -s reload
 else
     nginx -p "$PWD/" -c nginx.conf -e run/error.log
