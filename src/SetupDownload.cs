@@ -119,7 +119,22 @@ internal static class SetupDownload
             req.AddRange(offset);
         }
 
-        using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+        HttpWebResponse resp;
+        try
+        {
+            resp = (HttpWebResponse)req.GetResponse();
+        }
+        catch (WebException ex)
+        {
+            // An error status still carries a response; it is closed so its connection is released
+            // before the next attempt.
+            if (ex.Response != null)
+            {
+                ex.Response.Close();
+            }
+            throw;
+        }
+        using (resp)
         {
             int code = (int)resp.StatusCode;
             if (code == 206)
