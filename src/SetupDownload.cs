@@ -139,11 +139,11 @@ internal static class SetupDownload
             int code = (int)resp.StatusCode;
             if (code == 206)
             {
-                string content = resp.Headers["Content-Range"];
+                string contentRange = resp.Headers["Content-Range"];
                 // The range is accepted only if it starts exactly at the bytes already on disk and
                 // runs to the last byte of the expected size; e.g. offset 4096 and size 10000 must
                 // read "bytes 4096-9999/10000", otherwise the append would splice mismatched data.
-                if (content != "bytes " + offset + "-" + (size - 1L) + "/" + size)
+                if (contentRange != "bytes " + offset + "-" + (size - 1L) + "/" + size)
                 {
                     throw new InvalidDataException("Unexpected Content-Range.");
                 }
